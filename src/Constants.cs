@@ -80,6 +80,7 @@ namespace DPUruNet
             DP_FAILURE = 0x05BA000B,
             DP_NO_DATA = 0x05BA000C,
             DP_MORE_DATA = 0x05BA000D,
+            DP_ALREADY_INITIALIZED = 0x05BA000E,
             DP_INVALID_PARAMETER = 0x05BA0014,
             DP_INVALID_DEVICE = 0x05BA0015,
             DP_DEVICE_BUSY = 0x05BA001E,
