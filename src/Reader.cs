@@ -590,7 +590,7 @@ namespace DPUruNet
 
                     if (ret.Equals(Constants.ResultCode.DP_SUCCESS))
                     {
-                        int[] intArray = new int[pDCaps.resolutions.Length];
+                        int[] intArray = new int[pDCaps.resolution_cnt];
 
                         // Copy the overly-complex native array to our C# int array.
                         for (int i = 0; i < intArray.Length; i++)
