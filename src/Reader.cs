@@ -428,6 +428,8 @@ namespace DPUruNet
                     {
                         try
                         {
+                            // Zero out captureSize
+                            captureSize = 0;
                             return NativeMethods.dpfpdd_start_stream(m_handle.DangerousGetHandle());
                         }
                         catch (Exception ex)

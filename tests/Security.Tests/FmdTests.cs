@@ -12,7 +12,7 @@ namespace Security.Tests
         internal static readonly byte[] SecondView = Records.View(7, 1, 90,
             [Records.Minutia(1, 5, 6, 0, 50)], [0xAA, 0xBB, 0xCC]);
 
-        private static void AssertRead(Fmd fmd, Formats.Fmd format, params byte[][] views)
+        internal static void AssertRead(Fmd fmd, Formats.Fmd format, params byte[][] views)
         {
             Assert.Equal(format, fmd.Format);
             Assert.Equal(Records.Width, fmd.Width);

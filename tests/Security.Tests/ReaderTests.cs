@@ -179,6 +179,7 @@ namespace Security.Tests
         public void StreamingGivesTheCurrentFrame()
         {
             using Reader reader = OpenReader();
+            reader.Capture(Formats.Fid.ISO, CaptureProcessing.DP_IMG_PROC_DEFAULT, 0, 500); // leaves a buffer size of another format
             Assert.Equal(ResultCode.DP_FAILURE, reader.GetStreamImage(Formats.Fid.ANSI, CaptureProcessing.DP_IMG_PROC_DEFAULT, 500).ResultCode);
 
             Assert.Equal(ResultCode.DP_SUCCESS, reader.StartStreaming());
