@@ -143,7 +143,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void CaptureAsyncRaisesOnCapturedWithTheFinger()
+        public async Task CaptureAsyncRaisesOnCapturedWithTheFinger()
         {
             using Reader reader = OpenReader();
             var captured = new TaskCompletionSource<CaptureResult>();
@@ -155,13 +155,13 @@ namespace Security.Tests
             Assert.False(captured.Task.IsCompleted);
             PutFinger();
 
-            Assert.True(captured.Task.Wait(5000));
-            Assert.Equal(CaptureQuality.DP_QUALITY_GOOD, captured.Task.Result.Quality);
-            AssertFingerImage(captured.Task.Result.Data, Formats.Fid.ISO);
+            CaptureResult result = await captured.Task.WaitAsync(TimeSpan.FromSeconds(5));
+            Assert.Equal(CaptureQuality.DP_QUALITY_GOOD, result.Quality);
+            AssertFingerImage(result.Data, Formats.Fid.ISO);
         }
 
         [Fact]
-        public void CancelCaptureEndsAWaitingCapture()
+        public async Task CancelCaptureEndsAWaitingCapture()
         {
             using Reader reader = OpenReader();
             Task<CaptureResult> capture = Task.Run(() => reader.Capture(Formats.Fid.ANSI, CaptureProcessing.DP_IMG_PROC_DEFAULT, -1, 500));
@@ -169,8 +169,7 @@ namespace Security.Tests
 
             Assert.Equal(ResultCode.DP_SUCCESS, reader.CancelCapture());
 
-            Assert.True(capture.Wait(5000));
-            Assert.Equal(CaptureQuality.DP_QUALITY_CANCELED, capture.Result.Quality);
+            Assert.Equal(CaptureQuality.DP_QUALITY_CANCELED, (await capture.WaitAsync(TimeSpan.FromSeconds(5))).Quality);
             reader.GetStatus();
             Assert.Equal(ReaderStatuses.DP_STATUS_READY, reader.Status.Status);
         }
