@@ -76,10 +76,15 @@ int dpfj_fmd_convert(int format_in, const unsigned char *in, int size_in, int fo
     memcpy(out, in, 8); /* "FMR", version */
     if (format_out == FMD_ISO) {
         put_be(out + 8, need, 4);
+    } else if (need > 0xFFFF) { /* a length of 0, then the 4-byte length */
+        put_be(out + 8, 0, 2);
+        put_be(out + 10, need, 4);
+        off = 14;
     } else {
-        off = need > 0xFFFF ? 14 : 10;
-        put_be(out + 8, need > 0xFFFF ? 0 : need, 2);
-        put_be(out + 10, need, off - 10);
+        put_be(out + 8, need, 2);
+        off = 10;
+    }
+    if (format_out == FMD_ANSI) {
         put_be(out + off, fmd.cbeff, 4);
         off += 4;
     }

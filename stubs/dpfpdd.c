@@ -282,9 +282,7 @@ int dpfpdd_cancel(DEVICE *device)
 
 int dpfpdd_reset(DEVICE *device)
 {
-    if (!device) return DP_INVALID_DEVICE;
-    streaming = 0;
-    return cancel_capture();
+    return dpfpdd_cancel(device);
 }
 
 int dpfpdd_calibrate(DEVICE *device)
@@ -310,7 +308,8 @@ int dpfpdd_get_stream_image(DEVICE *device, CAPTURE_PARAM *parms, CAPTURE_RESULT
                             unsigned char *data)
 {
     int ret;
-    if (device && !streaming) return DP_FAILURE;
+    if (!device) return DP_INVALID_DEVICE;
+    if (!streaming) return DP_FAILURE;
     if ((ret = check_buffer(device, parms, size, data)) != DP_SUCCESS) return ret;
     fill_result(result, finger_present() ? DP_QUALITY_GOOD : DP_QUALITY_NO_FINGER);
     scan(parms, data, size);
