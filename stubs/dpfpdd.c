@@ -165,7 +165,7 @@ static int check_buffer(DEVICE *device, const CAPTURE_PARAM *parms, int *size, u
 /* Reads the finger file into a white frame and writes it as the FID asked for. */
 static void scan(const CAPTURE_PARAM *parms, unsigned char *data, int *size)
 {
-    static unsigned char frame[WIDTH * HEIGHT];
+    unsigned char frame[WIDTH * HEIGHT];
     unsigned char *file = NULL;
     const unsigned char *pixels;
     long length = 0;
@@ -240,9 +240,10 @@ static void *capture_thread(void *arg)
 {
     CALLBACK_DATA_0 data;
     DEVICE *device = arg;
+    typeof(async) request = async; /* a capture started from the callback sets async anew */
     memset(&data, 0, sizeof data);
     data.size = sizeof data;
-    data.parms = async.parms;
+    data.parms = request.parms;
     data.result.size = sizeof data.result;
     fill_result(&data.result, wait_finger(-1));
     if (data.result.success) {
@@ -251,7 +252,7 @@ static void *capture_thread(void *arg)
         scan(&data.parms, data.image_data, &data.image_size);
     }
     end_capture();
-    async.callback(async.context, 0, sizeof data, &data);
+    request.callback(request.context, 0, sizeof data, &data);
     free(data.image_data);
     pthread_mutex_lock(&lock);
     if (pthread_equal(pthread_self(), async_thread)) async_owner = NULL; /* no capture started since */
