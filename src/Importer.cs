@@ -29,11 +29,11 @@ namespace DPUruNet
                 //Get intput data pointer.
                 IntPtr pIn = PointerUtilities.GetDataIntPtr(fmdIn);
 
-                //Call once to get required buffer size.
-                ResultCode result = NativeMethods.dpfj_fmd_convert(formatIn, pIn, fmdIn.Length, formatOut, IntPtr.Zero, ref outSize);
-
                 // set the dll directory path
                 NativeMethods.SetDllDirectory();
+
+                //Call once to get required buffer size.
+                ResultCode result = NativeMethods.dpfj_fmd_convert(formatIn, pIn, fmdIn.Length, formatOut, IntPtr.Zero, ref outSize);
 
                 if (result.Equals(ResultCode.DP_MORE_DATA) && outSize > 0)
                 {

@@ -30,7 +30,7 @@ namespace DPUruNet
                         throw new DPUruNet.SDKException(result, "", null);
                     return nfiq_score;
                 }
-                catch (Exception ex)
+                catch (Exception ex) when (!(ex is DPUruNet.SDKException))
                 {
                     tracer.Trace(ex.Message);
                     throw new DPUruNet.SDKException(Constants.ResultCode.DP_FAILURE, "", ex);
@@ -72,7 +72,7 @@ namespace DPUruNet
                         throw new DPUruNet.SDKException(result, "", null);
                     return nfiq_score;
                 }
-                catch (Exception ex)
+                catch (Exception ex) when (!(ex is DPUruNet.SDKException))
                 {
                     tracer.Trace(ex.Message);
                     throw new DPUruNet.SDKException(Constants.ResultCode.DP_FAILURE, "", ex);

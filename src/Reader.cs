@@ -206,7 +206,11 @@ namespace DPUruNet
                             }
                             tracer.TraceResult((int)resultCode);
 
+                            // The cached size was too small: get the image again with the size reported.
+                            if (resultCode == Constants.ResultCode.DP_MORE_DATA) return GetImage(format, processing, timeout, resolution, isStream);
+
                             // Prepare the image.
+                            Array.Resize(ref imageData, captureSize);
                             Marshal.Copy(pData, imageData, 0, captureSize);
                         }
                         finally
@@ -295,7 +299,7 @@ namespace DPUruNet
                 {
                     if (resolution == res) resOk = true;
                 }
-                if (resOk == false) return Constants.ResultCode.DP_INVALID_DEVICE;
+                if (resOk == false) return Constants.ResultCode.DP_INVALID_PARAMETER;
 
                 try
                 {
@@ -552,7 +556,14 @@ namespace DPUruNet
                     {
                         // Save this reader's capeabilities.
                         Constants.ResultCode result = GetDeviceCapabilities();
-                        if (!result.Equals(Constants.ResultCode.DP_SUCCESS)) return result;
+                        if (!result.Equals(Constants.ResultCode.DP_SUCCESS))
+                        {
+                            // No capabilities: release the handle.
+                            m_handle.Dispose();
+                            m_handle.DangerousSetHandle(IntPtr.Zero);
+                            m_handle = null;
+                            return result;
+                        }
 
                         return result;
                     }

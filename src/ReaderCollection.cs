@@ -126,7 +126,7 @@ namespace DPUruNet
                             throw new SDKException(selResult, "Could not slect Engine Type", new InvalidOperationException());
                         }
                     }
-                    catch (Exception ex)
+                    catch (Exception ex) when (!(ex is SDKException))
                     {
                         tracer.Trace(ex.Message);
                         instance = null;
@@ -243,6 +243,7 @@ namespace DPUruNet
                         if (exists == false)
                         {
                             string serialNumber = instance[instanceCount].Description.SerialNumber;
+                            instance[instanceCount].Dispose();
                             readers.RemoveAt(instanceCount);
                             tracer.Trace(String.Format("reader {0} removed from readercollection",
                                 serialNumber));
@@ -269,6 +270,10 @@ namespace DPUruNet
                 int retExit = (int)NativeMethods.dpfpdd_exit();
 
                 tracer.Trace("dpfpdd_exit called");
+
+                // The next GetReaders initializes the library again.
+                instance = null;
+                GC.SuppressFinalize(this);
             }
         }
 

@@ -24,6 +24,7 @@ namespace DPUruNet
         {
             IntPtr descriptionPointer = PointerUtilities.GetDataIntPtr(Encoding.UTF8.GetBytes(string.Format("{0}\0", description)));
             NativeMethods.dpfpdd_trace(context, descriptionPointer);
+            Marshal.FreeHGlobal(descriptionPointer);
         }
 
         internal void TraceError(int error)

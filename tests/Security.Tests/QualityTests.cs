@@ -25,7 +25,7 @@ namespace Security.Tests
             Assert.Equal(1, Quality.NfiqFid(ridges, 0, QualityAlgorithm.QUALITY_NFIQ_NIST));
             Assert.Equal(5, Quality.NfiqFid(blank, 0, QualityAlgorithm.QUALITY_NFIQ_AWARE));
             var missing = Assert.Throws<SDKException>(() => Quality.NfiqFid(ridges, 1, QualityAlgorithm.QUALITY_NFIQ_NIST));
-            Assert.StartsWith("DP_INVALID_PARAMETER", missing.InnerException.Message);
+            Assert.StartsWith("DP_INVALID_PARAMETER", missing.Message);
         }
 
         [Fact]
@@ -38,7 +38,7 @@ namespace Security.Tests
             Assert.Equal(3, Quality.NfiqRaw(16, 80, 500, 8, image(2), QualityAlgorithm.QUALITY_NFIQ_NIST));
             Assert.Equal(5, Quality.NfiqRaw(16, 80, 500, 8, image(0), QualityAlgorithm.QUALITY_NFIQ_NIST));
             var tooSmall = Assert.Throws<SDKException>(() => Quality.NfiqRaw(16, 81, 500, 8, image(4), QualityAlgorithm.QUALITY_NFIQ_NIST));
-            Assert.StartsWith("DP_INVALID_PARAMETER", tooSmall.InnerException.Message);
+            Assert.StartsWith("DP_INVALID_PARAMETER", tooSmall.Message);
         }
     }
 }

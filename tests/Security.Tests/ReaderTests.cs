@@ -83,6 +83,7 @@ namespace Security.Tests
             Assert.Equal(ResultCode.DP_INVALID_DEVICE, reader.GetStatus());
             Assert.Equal(ResultCode.DP_SUCCESS, reader.Open(CapturePriority.DP_PRIORITY_COOPERATIVE));
             reader.Dispose();
+            Assert.NotSame(reader, ReaderCollection.GetReaders()[0]); // a new collection, the driver opened again
         }
 
         [Theory]
@@ -185,11 +186,15 @@ namespace Security.Tests
             CaptureResult empty = reader.GetStreamImage(Formats.Fid.ANSI, CaptureProcessing.DP_IMG_PROC_DEFAULT, 500);
             PutFinger();
             CaptureResult frame = reader.GetStreamImage(Formats.Fid.ANSI, CaptureProcessing.DP_IMG_PROC_DEFAULT, 500);
+            CaptureResult iso = reader.GetStreamImage(Formats.Fid.ISO, CaptureProcessing.DP_IMG_PROC_DEFAULT, 500);
+            CaptureResult ansi = reader.GetStreamImage(Formats.Fid.ANSI, CaptureProcessing.DP_IMG_PROC_DEFAULT, 500);
             Assert.Equal(ResultCode.DP_SUCCESS, reader.StopStreaming());
 
             Assert.Equal(CaptureQuality.DP_QUALITY_NO_FINGER, empty.Quality);
             Assert.Equal(CaptureQuality.DP_QUALITY_GOOD, frame.Quality);
             AssertFingerImage(frame.Data, Formats.Fid.ANSI);
+            AssertFingerImage(iso.Data, Formats.Fid.ISO); // smaller than the buffer size kept from the ANSI frame
+            AssertFingerImage(ansi.Data, Formats.Fid.ANSI); // larger than the one kept from the ISO frame
             Assert.Equal(ResultCode.DP_FAILURE, reader.GetStreamImage(Formats.Fid.ANSI, CaptureProcessing.DP_IMG_PROC_DEFAULT, 500).ResultCode);
         }
 
