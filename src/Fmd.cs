@@ -248,8 +248,7 @@ namespace DPUruNet
 
         private static int GetViewOffset(byte[] bytes, int format, int index)
         {
-            DPFJ_Fmd_RECORD_PARAMS fmdHeader = new DPFJ_Fmd_RECORD_PARAMS();
-            fmdHeader = GetHeader(bytes, format);
+            DPFJ_Fmd_RECORD_PARAMS fmdHeader = GetHeader(bytes, format);
 
             //validate valid index
             if (index >= fmdHeader.view_cnt)

@@ -22,7 +22,6 @@ namespace DPUruNet
                 if (fmdIn == null || fmdIn.Length == 0) return new DataResult<Fmd>(ResultCode.DP_INVALID_PARAMETER);
                 if (formatIn == formatOut) return new DataResult<Fmd>(ResultCode.DP_SUCCESS, new Fmd(fmdIn, (int)formatOut, "1.0.0"));
 
-                IntPtr pOut = IntPtr.Zero;
                 Fmd fmd = null;
                 Int32 outSize = 0;
 
@@ -59,12 +58,12 @@ namespace DPUruNet
                     }
                     finally
                     {
-                        System.Runtime.InteropServices.Marshal.FreeHGlobal(pIn);
-                        System.Runtime.InteropServices.Marshal.FreeHGlobal(pFmdOut);
+                        Marshal.FreeHGlobal(pIn);
+                        Marshal.FreeHGlobal(pFmdOut);
                     }
                 }
 
-                System.Runtime.InteropServices.Marshal.FreeHGlobal(pIn);
+                Marshal.FreeHGlobal(pIn);
                 return new DataResult<Fmd>(result, fmd);
             }
         }
@@ -86,7 +85,6 @@ namespace DPUruNet
 
                 //Get intput data pointer.
                 IntPtr pIn = PointerUtilities.GetDataIntPtr(fidIn);
-                IntPtr pOut = IntPtr.Zero;
                 Int32 outSize = 0;
 
                 // set the dll directory path
@@ -125,7 +123,7 @@ namespace DPUruNet
                     }
                     finally
                     {
-                        System.Runtime.InteropServices.Marshal.FreeHGlobal(fidPtrOut);
+                        Marshal.FreeHGlobal(fidPtrOut);
                     }
 
                     return new DataResult<Fid>(result, fid);
@@ -137,7 +135,7 @@ namespace DPUruNet
                 }
                 finally
                 {
-                    System.Runtime.InteropServices.Marshal.FreeHGlobal(pIn);
+                    Marshal.FreeHGlobal(pIn);
                 }
             }
         }

@@ -7,7 +7,7 @@ namespace DPUruNet
     /// <summary>
     /// Primary class containing the implementation of all external functions from the Digital Persona DLLs.
     /// </summary>
-    [System.Security.Permissions.SecurityPermission(System.Security.Permissions.SecurityAction.LinkDemand, Flags = System.Security.Permissions.SecurityPermissionFlag.UnmanagedCode)]
+    [SecurityPermission(SecurityAction.LinkDemand, Flags = SecurityPermissionFlag.UnmanagedCode)]
     internal static class NativeMethods
     {
         internal struct DPFDD_VERSION

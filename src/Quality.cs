@@ -14,26 +14,26 @@ namespace DPUruNet
         /// <param name="viewIdx">The view index to calculate quality on.</param>
         /// <param name="nfiq_alg">The quality algorithm to use.</param>
         /// <returns>NFIQ quality score.</returns>
-        public static int NfiqFid(DPUruNet.Fid fid, int viewIdx, QualityAlgorithm nfiq_alg)
+        public static int NfiqFid(Fid fid, int viewIdx, QualityAlgorithm nfiq_alg)
         {
-            using (DPUruNet.Tracer tracer = new DPUruNet.Tracer("Quality::NfiqFid"))
+            using (Tracer tracer = new Tracer("Quality::NfiqFid"))
             {
                 IntPtr ptrFid = IntPtr.Zero;
                 try
                 {
-                    ptrFid = DPUruNet.PointerUtilities.GetDataIntPtr(fid.Bytes);
+                    ptrFid = PointerUtilities.GetDataIntPtr(fid.Bytes);
 
                     int nfiq_score = 0;
-                    Constants.ResultCode result = DPUruNet.NativeMethods.dpfj_quality_nfiq_from_fid(fid.Format, ptrFid, fid.Bytes.Length, viewIdx, nfiq_alg, out nfiq_score);
+                    Constants.ResultCode result = NativeMethods.dpfj_quality_nfiq_from_fid(fid.Format, ptrFid, fid.Bytes.Length, viewIdx, nfiq_alg, out nfiq_score);
                     tracer.TraceResult((int)result);
                     if (result != Constants.ResultCode.DP_SUCCESS)
-                        throw new DPUruNet.SDKException(result, "", null);
+                        throw new SDKException(result, "", null);
                     return nfiq_score;
                 }
-                catch (Exception ex) when (!(ex is DPUruNet.SDKException))
+                catch (Exception ex) when (!(ex is SDKException))
                 {
                     tracer.Trace(ex.Message);
-                    throw new DPUruNet.SDKException(Constants.ResultCode.DP_FAILURE, "", ex);
+                    throw new SDKException(Constants.ResultCode.DP_FAILURE, "", ex);
                 }
                 finally
                 {
@@ -58,24 +58,24 @@ namespace DPUruNet
         /// <returns>NFIQ quality score.</returns>
         public static int NfiqRaw(int image_width, int image_height, int image_dpi, int image_bpp, byte[] image_data, QualityAlgorithm nfiq_alg)
         {
-            using (DPUruNet.Tracer tracer = new DPUruNet.Tracer("Quality::NfiqRaw"))
+            using (Tracer tracer = new Tracer("Quality::NfiqRaw"))
             {
                 IntPtr ptrData = IntPtr.Zero;
                 try
                 {
-                    ptrData = DPUruNet.PointerUtilities.GetDataIntPtr(image_data);
+                    ptrData = PointerUtilities.GetDataIntPtr(image_data);
 
                     int nfiq_score = 0;
-                    Constants.ResultCode result = DPUruNet.NativeMethods.dpfj_quality_nfiq_from_raw(ptrData, image_data.Length, image_width, image_height, image_dpi, image_bpp, nfiq_alg, out nfiq_score);
+                    Constants.ResultCode result = NativeMethods.dpfj_quality_nfiq_from_raw(ptrData, image_data.Length, image_width, image_height, image_dpi, image_bpp, nfiq_alg, out nfiq_score);
                     tracer.TraceResult((int)result);
                     if (result != Constants.ResultCode.DP_SUCCESS)
-                        throw new DPUruNet.SDKException(result, "", null);
+                        throw new SDKException(result, "", null);
                     return nfiq_score;
                 }
-                catch (Exception ex) when (!(ex is DPUruNet.SDKException))
+                catch (Exception ex) when (!(ex is SDKException))
                 {
                     tracer.Trace(ex.Message);
-                    throw new DPUruNet.SDKException(Constants.ResultCode.DP_FAILURE, "", ex);
+                    throw new SDKException(Constants.ResultCode.DP_FAILURE, "", ex);
                 }
                 finally
                 {

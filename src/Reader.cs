@@ -525,7 +525,7 @@ namespace DPUruNet
                 }
 
                 // Convert the reader name to an IntPtr, using UTF8 encoding. 
-                byte[] data = System.Text.Encoding.UTF8.GetBytes(String.Format("{0}\0", m_description.Name.Substring(0, m_description.Name.Length)));
+                byte[] data = Encoding.UTF8.GetBytes(String.Format("{0}\0", m_description.Name));
                 IntPtr pName = Marshal.AllocHGlobal(data.Length);
                 Marshal.Copy(data, 0, pName, data.Length);
 

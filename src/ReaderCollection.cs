@@ -203,7 +203,7 @@ namespace DPUruNet
                             Reader reader = new Reader();
 
                             // Reset to force a handle release and new device detection event.
-                            int ret = (int)reader.Reset();
+                            reader.Reset();
 
                             // Set the reader's description.
                             reader.Description = new Reader.ReaderDescription(DecodeUTF8(infos[i].descr.serial_num),
@@ -267,7 +267,7 @@ namespace DPUruNet
                 foreach (Reader reader in m_items) reader.Dispose();
 
                 // Close the DP DEVICE library...
-                int retExit = (int)NativeMethods.dpfpdd_exit();
+                NativeMethods.dpfpdd_exit();
 
                 tracer.Trace("dpfpdd_exit called");
 
