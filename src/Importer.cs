@@ -20,7 +20,7 @@ namespace DPUruNet
             using (Tracer tracer = new Tracer("Importer::ImportFmd"))
             {
                 if (fmdIn == null || fmdIn.Length == 0) return new DataResult<Fmd>(ResultCode.DP_INVALID_PARAMETER);
-                if (formatIn == formatOut) return new DataResult<Fmd>(ResultCode.DP_SUCCESS, new Fmd(fmdIn, (int)formatOut, "1.0.0"));
+                if (formatIn == formatOut) return new DataResult<Fmd>(ResultCode.DP_SUCCESS, new Fmd(fmdIn, (int)formatOut, WRAPPER_VERSION));
 
                 Fmd fmd = null;
                 Int32 outSize = 0;
@@ -48,7 +48,7 @@ namespace DPUruNet
 
                         //If bytes is null or empty, conversion failed, return null value with result.
                         if(bytes != null && bytes.Length > 0)
-                            fmd = new Fmd(bytes, (int)formatOut, "1.0.0");
+                            fmd = new Fmd(bytes, (int)formatOut, WRAPPER_VERSION);
 
                         return new DataResult<Fmd>(result, fmd);
                     }
@@ -114,7 +114,7 @@ namespace DPUruNet
 
                         //If bytes is null or empty, conversion failed, return null value with result.
                         if (bytes != null && bytes.Length > 0)
-                            fid = new Fid(bytes, (int)formatOut, "1.0.0");
+                            fid = new Fid(bytes, (int)formatOut, WRAPPER_VERSION);
                     }
                     catch (Exception ex)
                     {
@@ -147,7 +147,7 @@ namespace DPUruNet
         /// <param name="formatIn">Format of fid to convert.</param>
         public static DataResult<Fid> ImportFid(Byte[] fidIn, Formats.Fid formatIn)
         {
-            return new DataResult<Fid>(ResultCode.DP_SUCCESS, new Fid(fidIn, Convert.ToInt32(formatIn), "1.0.0"));
+            return new DataResult<Fid>(ResultCode.DP_SUCCESS, new Fid(fidIn, Convert.ToInt32(formatIn), WRAPPER_VERSION));
         }
     }
 }

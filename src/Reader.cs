@@ -221,7 +221,7 @@ namespace DPUruNet
 
                         if (imageData != null && imageData.Length > 0)
                         {
-                            fid = new Fid(imageData, (int)format, "1.0.0");
+                            fid = new Fid(imageData, (int)format, Constants.WRAPPER_VERSION);
                         }
 
                         return new CaptureResult(resultCode, captureResults.quality, captureResults.score, fid);
@@ -365,7 +365,7 @@ namespace DPUruNet
                 {
                     captureResult = new Fid(PointerUtilities.GetPointerBytes(callback_data.image_data, callback_data.image_size),
                         (int)callback_data.parms.image_fmt,
-                        "1.0.0");
+                        Constants.WRAPPER_VERSION);
                 }
 
                 // Invoke all client callback methods...
