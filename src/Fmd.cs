@@ -12,7 +12,7 @@ namespace DPUruNet
     {
         #region Structures
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Ansi)]
-        private struct DPFJ_Fmd_RECORD_PARAMS
+        private struct DPFJ_FMD_RECORD_PARAMS
         {
             internal Int32 record_length;
             internal Int32 cbeff_id;
@@ -24,7 +24,7 @@ namespace DPUruNet
             internal Int32 view_cnt;
         }
 
-        private struct DPFJ_Fmd_VIEW_PARAMS
+        private struct DPFJ_FMD_VIEW_PARAMS
         {
             public Int32 finger_position;
             public Int32 view_number;
@@ -36,12 +36,12 @@ namespace DPUruNet
         }
         #endregion
 
-        static int DPFJ_Fmd_ANSI_378_2004_RECORD_HEADER_LENGTH = 26;
-        static int DPFJ_Fmd_ISO_19794_2_2005_RECORD_HEADER_LENGTH = 24;
-        static int DPFJ_Fmd_ANSI_ISO_VIEW_HEADER_LENGTH = 4;
-        static int DPFJ_Fmd_ANSI_ISO_MINITIA_LENGTH = 6;
+        static int DPFJ_FMD_ANSI_378_2004_RECORD_HEADER_LENGTH = 26;
+        static int DPFJ_FMD_ISO_19794_2_2005_RECORD_HEADER_LENGTH = 24;
+        static int DPFJ_FMD_ANSI_ISO_VIEW_HEADER_LENGTH = 4;
+        static int DPFJ_FMD_ANSI_ISO_MINUTIA_LENGTH = 6;
 
-        private DPFJ_Fmd_RECORD_PARAMS m_header;
+        private DPFJ_FMD_RECORD_PARAMS m_header;
         private IList<Fmv> m_views;
 
         /// <summary>
@@ -187,7 +187,7 @@ namespace DPUruNet
 
         private void LoadViews()
         {
-            DPFJ_Fmd_VIEW_PARAMS viewHeader;
+            DPFJ_FMD_VIEW_PARAMS viewHeader;
             Int32 viewOffset;
 
             //Get all views
@@ -201,9 +201,9 @@ namespace DPUruNet
             }
         }
 
-        private static DPFJ_Fmd_RECORD_PARAMS GetHeader(byte[] bytes, int format)
+        private static DPFJ_FMD_RECORD_PARAMS GetHeader(byte[] bytes, int format)
         {
-            DPFJ_Fmd_RECORD_PARAMS fmdHeader = new DPFJ_Fmd_RECORD_PARAMS();
+            DPFJ_FMD_RECORD_PARAMS fmdHeader = new DPFJ_FMD_RECORD_PARAMS();
 
             //Send 0 for all variables as default
             Int32 offset = 0;
@@ -248,18 +248,18 @@ namespace DPUruNet
 
         private static int GetViewOffset(byte[] bytes, int format, int index)
         {
-            DPFJ_Fmd_RECORD_PARAMS fmdHeader = GetHeader(bytes, format);
+            DPFJ_FMD_RECORD_PARAMS fmdHeader = GetHeader(bytes, format);
 
             //validate valid index
             if (index >= fmdHeader.view_cnt)
                 return 0;
 
             Int32 offset = 0;
-            Int32 viewOffset = DPFJ_Fmd_ISO_19794_2_2005_RECORD_HEADER_LENGTH;
+            Int32 viewOffset = DPFJ_FMD_ISO_19794_2_2005_RECORD_HEADER_LENGTH;
 
             if (format == (int)Constants.Formats.Fmd.ANSI)
             {
-                viewOffset = DPFJ_Fmd_ANSI_378_2004_RECORD_HEADER_LENGTH;
+                viewOffset = DPFJ_FMD_ANSI_378_2004_RECORD_HEADER_LENGTH;
                 if (fmdHeader.record_length > ushort.MaxValue)
                 {
                     viewOffset += 4;
@@ -270,8 +270,8 @@ namespace DPUruNet
             for (Int32 i = 0; i < index && viewOffset < fmdHeader.record_length; i++)
             {
                 //Shift to next view location
-                Int32 minutiaeCount = readBytes(bytes, offset + viewOffset + 3, 1) * DPFJ_Fmd_ANSI_ISO_MINITIA_LENGTH;
-                Int32 extLength = viewOffset + minutiaeCount + DPFJ_Fmd_ANSI_ISO_VIEW_HEADER_LENGTH;
+                Int32 minutiaeCount = readBytes(bytes, offset + viewOffset + 3, 1) * DPFJ_FMD_ANSI_ISO_MINUTIA_LENGTH;
+                Int32 extLength = viewOffset + minutiaeCount + DPFJ_FMD_ANSI_ISO_VIEW_HEADER_LENGTH;
                 viewOffset = extLength + (readBytes(bytes, offset + extLength, 2) + 2);
             }
 
@@ -281,9 +281,9 @@ namespace DPUruNet
             return viewOffset;
         }
 
-        private static DPFJ_Fmd_VIEW_PARAMS GetViewHeader(byte[] bytes, int format, int offset)
+        private static DPFJ_FMD_VIEW_PARAMS GetViewHeader(byte[] bytes, int format, int offset)
         {
-            DPFJ_Fmd_VIEW_PARAMS viewHeader = new DPFJ_Fmd_VIEW_PARAMS();
+            DPFJ_FMD_VIEW_PARAMS viewHeader = new DPFJ_FMD_VIEW_PARAMS();
 
             Int32 index = 0 + offset; //(20: iso, 30: ansi) + record length
             viewHeader.finger_position = readBytes(bytes, index, 1);
@@ -291,17 +291,17 @@ namespace DPUruNet
             viewHeader.impression_type = readBytes(bytes, index + 1, 1) & 0x0F; //mask 1st nibble
             viewHeader.quality = readBytes(bytes, index + 2, 1);
             viewHeader.minutia_cnt = readBytes(bytes, index + 3, 1);
-            viewHeader.ext_block_length = readBytes(bytes, index + 4 + (viewHeader.minutia_cnt * DPFJ_Fmd_ANSI_ISO_MINITIA_LENGTH), 2);
+            viewHeader.ext_block_length = readBytes(bytes, index + 4 + (viewHeader.minutia_cnt * DPFJ_FMD_ANSI_ISO_MINUTIA_LENGTH), 2);
 
             viewHeader.ext_block = new byte[viewHeader.ext_block_length];
-            Buffer.BlockCopy(bytes, index + 4 + (viewHeader.minutia_cnt * DPFJ_Fmd_ANSI_ISO_MINITIA_LENGTH) + 2, viewHeader.ext_block, 0, viewHeader.ext_block_length);
+            Buffer.BlockCopy(bytes, index + 4 + (viewHeader.minutia_cnt * DPFJ_FMD_ANSI_ISO_MINUTIA_LENGTH) + 2, viewHeader.ext_block, 0, viewHeader.ext_block_length);
 
             return viewHeader;
         }
 
         private static byte[] GetView(byte[] bytes, int offset, int minutiaeCount, int extBlockLength)
         {
-            byte[] view = new byte[DPFJ_Fmd_ANSI_ISO_VIEW_HEADER_LENGTH + (minutiaeCount * DPFJ_Fmd_ANSI_ISO_MINITIA_LENGTH) + extBlockLength + 2];
+            byte[] view = new byte[DPFJ_FMD_ANSI_ISO_VIEW_HEADER_LENGTH + (minutiaeCount * DPFJ_FMD_ANSI_ISO_MINUTIA_LENGTH) + extBlockLength + 2];
             Buffer.BlockCopy(bytes, offset, view, 0, view.Length);
             return view;
         }
@@ -323,7 +323,7 @@ namespace DPUruNet
             #endregion
 
             #region Structures
-            struct DPFJ_Fmd_VIEW_PARAMS
+            struct DPFJ_FMD_VIEW_PARAMS
             {
                 public Int32 finger_position;
                 public Int32 view_number;
@@ -335,10 +335,10 @@ namespace DPUruNet
             }
             #endregion
 
-            static int DPFJ_Fmd_ANSI_ISO_VIEW_HEADER_LENGTH = 4;
-            static int DPFJ_Fmd_ANSI_ISO_MINITIA_LENGTH = 6;
+            static int DPFJ_FMD_ANSI_ISO_VIEW_HEADER_LENGTH = 4;
+            static int DPFJ_FMD_ANSI_ISO_MINUTIA_LENGTH = 6;
 
-            private DPFJ_Fmd_VIEW_PARAMS m_viewHeader;
+            private DPFJ_FMD_VIEW_PARAMS m_viewHeader;
             private byte[] m_bytes;
 
             /// <summary>
@@ -381,9 +381,9 @@ namespace DPUruNet
                 m_bytes = bytes;
             }
 
-            private static DPFJ_Fmd_VIEW_PARAMS GetViewHeader(byte[] bytes)
+            private static DPFJ_FMD_VIEW_PARAMS GetViewHeader(byte[] bytes)
             {
-                DPFJ_Fmd_VIEW_PARAMS viewHeader = new DPFJ_Fmd_VIEW_PARAMS();
+                DPFJ_FMD_VIEW_PARAMS viewHeader = new DPFJ_FMD_VIEW_PARAMS();
 
                 const Int32 offset = 0;
                 viewHeader.finger_position = readBytes(bytes, offset + 0, 1);
@@ -391,17 +391,17 @@ namespace DPUruNet
                 viewHeader.impression_type = readBytes(bytes, offset + 1, 1) & 0x0F; //mask 1st nibble
                 viewHeader.quality = readBytes(bytes, offset + 2, 1);
                 viewHeader.minutia_cnt = readBytes(bytes, offset + 3, 1);
-                viewHeader.ext_block_length = readBytes(bytes, offset + 4 + (viewHeader.minutia_cnt * DPFJ_Fmd_ANSI_ISO_MINITIA_LENGTH), 2);
+                viewHeader.ext_block_length = readBytes(bytes, offset + 4 + (viewHeader.minutia_cnt * DPFJ_FMD_ANSI_ISO_MINUTIA_LENGTH), 2);
 
                 viewHeader.ext_block = new byte[viewHeader.ext_block_length];
-                Buffer.BlockCopy(bytes, offset + 4 + (viewHeader.minutia_cnt * DPFJ_Fmd_ANSI_ISO_MINITIA_LENGTH) + 2, viewHeader.ext_block, 0, viewHeader.ext_block_length);
+                Buffer.BlockCopy(bytes, offset + 4 + (viewHeader.minutia_cnt * DPFJ_FMD_ANSI_ISO_MINUTIA_LENGTH) + 2, viewHeader.ext_block, 0, viewHeader.ext_block_length);
 
                 return viewHeader;
             }
 
             private static byte[] GetViewData(byte[] bytes, int minutiaeCount, int extBlockLength)
             {
-                byte[] view = new byte[DPFJ_Fmd_ANSI_ISO_VIEW_HEADER_LENGTH + (minutiaeCount * DPFJ_Fmd_ANSI_ISO_MINITIA_LENGTH) + extBlockLength];
+                byte[] view = new byte[DPFJ_FMD_ANSI_ISO_VIEW_HEADER_LENGTH + (minutiaeCount * DPFJ_FMD_ANSI_ISO_MINUTIA_LENGTH) + extBlockLength];
                 Buffer.BlockCopy(bytes, 0, view, 0, view.Length);
                 return view;
             }

@@ -10,7 +10,7 @@ namespace DPUruNet
     [SecurityPermission(SecurityAction.LinkDemand, Flags = SecurityPermissionFlag.UnmanagedCode)]
     internal static class NativeMethods
     {
-        internal struct DPFDD_VERSION
+        internal struct DPFPDD_VERSION
         {
             public int size;
             public DPFPDD_VER_INFO lib_ver;
@@ -341,13 +341,13 @@ namespace DPUruNet
         /// This function calculates the NIST Finger Image Quality of a fingerprint image in a FID container.
         /// </summary>
         [DllImport("dpfj.dll", CharSet = CharSet.Auto)]
-        internal static extern Constants.ResultCode dpfj_quality_nfiq_from_fid(Constants.Formats.Fid fid_type, IntPtr fid, int fid_size, int view_idx, QualityAlgorithm compression_alg, out int nfiq_score);
+        internal static extern Constants.ResultCode dpfj_quality_nfiq_from_fid(Constants.Formats.Fid fid_type, IntPtr fid, int fid_size, int view_idx, QualityAlgorithm nfiq_alg, out int nfiq_score);
 
         /// <summary>
         /// This function calculates the NIST Finger Image Quality on a raw image by wrapping DigitalPersona SDK compression and calculations.
         /// </summary>
         [DllImport("dpfj.dll", CharSet = CharSet.Auto)]
-        internal static extern Constants.ResultCode dpfj_quality_nfiq_from_raw(IntPtr image_data, int image_size, int image_width, int image_height, int image_dpi, int image_bpp, QualityAlgorithm compression_alg, out int nfiq_score);
+        internal static extern Constants.ResultCode dpfj_quality_nfiq_from_raw(IntPtr image_data, int image_size, int image_width, int image_height, int image_dpi, int image_bpp, QualityAlgorithm nfiq_alg, out int nfiq_score);
 
         /// <summary>
         /// This function tells the SDK to use a particular engine for processing the fingerprint data.
